@@ -79,6 +79,8 @@ namespace Us.Core.Common.Extensions
             {
                 DefaultCulture = KLocalOptions.DefaultCulture;
             }
+            KLocalizationSet.isEnable_Language = KLocalOptions.isEnable_Language;
+            KLocalizationSet.DefaultCulture = DefaultCulture;
             services.Configure<RequestLocalizationOptions>(options =>
             {
                 options.DefaultRequestCulture = new RequestCulture(DefaultCulture);
