@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Http.Json;
 using Microsoft.AspNetCore.Hosting;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Us.Core.FrameWork.UsTools;
 using Us.Standard.UsTools.Basic;
@@ -56,6 +57,26 @@ namespace Us.Core.Common.Tests
         }
 
         [Fact]
+        public async Task NoAccessRules_EditedRuleAppliesAfterCache()
+        {
+            using var web = new UsWebFactory();
+            var client = web.CreateClient();
+            var configuration = web.Services.GetRequiredService<IConfiguration>();
+            await client.GetAsync("/");
+            configuration["KIOP_K_Web_Config:no_access_url"] = "/xa";
+            try
+            {
+                await Task.Delay(TimeSpan.FromSeconds(5.5));
+                Assert.Equal(UsWebFactory.Refused, await client.GetStringAsync("/xa"));
+            }
+            finally
+            {
+                configuration["KIOP_K_Web_Config:no_access_url"] = UsWebFactory.Rules;
+                await Task.Delay(TimeSpan.FromSeconds(5.5));
+            }
+        }
+
+        [Fact]
         public async Task MvcJson_IsUnescapedLowerCaseWithoutNulls()
         {
             var response = await _client.PostAsJsonAsync("/default/demo", new { Name = "张三", Time = new DateTime(2026, 1, 2) });
@@ -93,6 +114,15 @@ namespace Us.Core.Common.Tests
             var response = await factory.CreateClient().GetAsync("/ustest/throw");
             Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
             Assert.Contains("系统出错", await response.Content.ReadAsStringAsync());
+        }
+
+        [Fact]
+        public async Task Development_ExceptionShowsDeveloperPage()
+        {
+            using var factory = new UsWebFactory();
+            var response = await factory.CreateClient().GetAsync("/ustest/throw");
+            Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
+            Assert.Contains("InvalidOperationException", await response.Content.ReadAsStringAsync());
         }
     }
 }

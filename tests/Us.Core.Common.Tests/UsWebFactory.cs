@@ -15,6 +15,7 @@ namespace Us.Core.Common.Tests
     public class UsWebFactory : WebApplicationFactory<Program>
     {
         public const string Refused = "{\"result\":-1,\"msg\":\"当前接口不可访问\"}";
+        public const string Rules = "/x/*\n*.secret\n/y/\n/default/*\n/\n/*";
         public string Environment = "Development";
         public bool WithModule = true;
         public Dictionary<string, string> Settings = new();
@@ -22,7 +23,7 @@ namespace Us.Core.Common.Tests
         protected override void ConfigureWebHost(IWebHostBuilder builder)
         {
             builder.UseEnvironment(Environment);
-            builder.UseSetting("KIOP_K_Web_Config:no_access_url", "/x/*\n*.secret\n/y/\n/default/*\n/\n/*");
+            builder.UseSetting("KIOP_K_Web_Config:no_access_url", Rules);
             foreach (var setting in Settings) builder.UseSetting(setting.Key, setting.Value);
             if (WithModule)
                 builder.ConfigureServices(services => services.AddKiopModule(typeof(UsWebFactory).Assembly, "Us.Core.Common.Tests"));
