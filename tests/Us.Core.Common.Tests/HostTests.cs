@@ -77,6 +77,14 @@ namespace Us.Core.Common.Tests
         }
 
         [Fact]
+        public async Task Development_ExceptionShowsDeveloperPage()
+        {
+            var response = await _client.GetAsync("/ustest/throw");
+            Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
+            Assert.Contains("InvalidOperationException", await response.Content.ReadAsStringAsync());
+        }
+
+        [Fact]
         public async Task MvcJson_IsUnescapedLowerCaseWithoutNulls()
         {
             var response = await _client.PostAsJsonAsync("/default/demo", new { Name = "张三", Time = new DateTime(2026, 1, 2) });
@@ -114,15 +122,6 @@ namespace Us.Core.Common.Tests
             var response = await factory.CreateClient().GetAsync("/ustest/throw");
             Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
             Assert.Contains("系统出错", await response.Content.ReadAsStringAsync());
-        }
-
-        [Fact]
-        public async Task Development_ExceptionShowsDeveloperPage()
-        {
-            using var factory = new UsWebFactory();
-            var response = await factory.CreateClient().GetAsync("/ustest/throw");
-            Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
-            Assert.Contains("InvalidOperationException", await response.Content.ReadAsStringAsync());
         }
     }
 }
