@@ -207,9 +207,9 @@ public class InlineRefsForAIFilter : IDocumentFilter
     }
 
     /// <summary>
-    /// Makes a shallow copy. Scalar values and the Items, Not, AdditionalProperties, Default and
-    /// Example objects are shared with the source. Enum, Required, Properties and Extensions get
-    /// new containers that hold the same element objects.
+    /// Makes a deep copy of the nested schemas (Items, Not, AdditionalProperties, Properties and
+    /// allOf/anyOf/oneOf), which keep their references, so inlining the copy never rewrites the
+    /// component. Default, Example and the Enum, Required and Extensions elements are shared.
     /// </summary>
     private static OpenApiSchema CloneSchema(OpenApiSchema source)
     {
@@ -236,9 +236,13 @@ public class InlineRefsForAIFilter : IDocumentFilter
             WriteOnly = source.WriteOnly,
             Deprecated = source.Deprecated,
             AdditionalPropertiesAllowed = source.AdditionalPropertiesAllowed,
-            AdditionalProperties = source.AdditionalProperties,
-            Items = source.Items,
-            Not = source.Not,
+            AdditionalProperties = source.AdditionalProperties == null ? null : CloneSchema(source.AdditionalProperties),
+            Items = source.Items == null ? null : CloneSchema(source.Items),
+            Not = source.Not == null ? null : CloneSchema(source.Not),
+            AllOf = source.AllOf?.Select(CloneSchema).ToList(),
+            AnyOf = source.AnyOf?.Select(CloneSchema).ToList(),
+            OneOf = source.OneOf?.Select(CloneSchema).ToList(),
+            Reference = source.Reference,
         };
 
         if (source.Enum != null)
@@ -246,8 +250,9 @@ public class InlineRefsForAIFilter : IDocumentFilter
         if (source.Required != null)
             target.Required = new HashSet<string>(source.Required, StringComparer.Ordinal);
         if (source.Properties != null)
-            target.Properties = new Dictionary<string, OpenApiSchema>(
-                source.Properties,
+            target.Properties = source.Properties.ToDictionary(
+                p => p.Key,
+                p => CloneSchema(p.Value),
                 StringComparer.Ordinal
             );
         if (source.Extensions != null)

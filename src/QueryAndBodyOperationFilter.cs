@@ -222,7 +222,7 @@ namespace Us.Core.Common
         private string SearchPropertyInXml(Type type, string propertyName)
         {
             // 构造 XML 属性节点名称
-            string xmlMemberName = $"P:{type.FullName}.{propertyName}";
+            string xmlMemberName = $"P:{(type.IsGenericType ? type.GetGenericTypeDefinition() : type).FullName.Replace('+', '.')}.{propertyName}";
 
             // 遍历所有 XML 文档搜索
             foreach (XPathNavigator navigator in XmlNavigators.Values)

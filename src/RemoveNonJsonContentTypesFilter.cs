@@ -1,9 +1,9 @@
 /*
  * Narrows media types to text/json in one of two ways. If the action carries [Produces]
- * attributes, each attribute whose ContentTypes contains a type with "json" in it is rewritten to
- * hold only text/json, and the operation's own content is left untouched. Without [Produces], each
- * response's content and the request body's content keep only their first key containing "json",
- * stored under text/json. Dictionaries with no such key are left as they are.
+ * attributes and one of them holds a type with "json" in it, each response's content keeps only
+ * its first key containing "json", stored under text/json; the attributes are left untouched.
+ * Without [Produces], the request body's content is narrowed the same way as well. Dictionaries
+ * with no such key are left as they are.
  */
 using System.Collections.Generic;
 using System.Linq;
@@ -43,9 +43,11 @@ public class RemoveNonJsonContentTypesFilter : IOperationFilter
 
                 if (neededJsonTypes.Any())
                 {
-                    // This changes the attribute object taken from the endpoint metadata itself.
-                    attr.ContentTypes.Clear();
-                    attr.ContentTypes.Add("text/json");
+                    // 只改文档中的响应类型，端点元数据里的特性对象保持不变
+                    foreach (OpenApiResponse response in operation.Responses.Values)
+                    {
+                        CleanContentTypes(response.Content);
+                    }
                 }
             }
         }

@@ -116,7 +116,7 @@ namespace Us.Core.Common.Extensions
             services.AddSession(options =>
             {
                 options.IdleTimeout = TimeSpan.FromDays(180);
-                options.Cookie.HttpOnly = false;
+                options.Cookie.HttpOnly = true;
                 options.Cookie.IsEssential = true;
                 options.Cookie.Name = "kiop";
             });
@@ -291,7 +291,7 @@ namespace Us.Core.Common.Extensions
                pattern: "{controller=Default}/{action=Login}/{id?}");
 
             app.MapControllerRoute(
-               name: "default",
+               name: "default-action",
                pattern: "{action}/{id}",
                defaults: new { Controller = "Default", Action = "Login", Id = "" });
 

@@ -82,8 +82,8 @@ namespace Us.Core.Common.Extensions;
             {
                 //设置超时时间
                 options.IdleTimeout = TimeSpan.FromDays(180);
-                //允许客户端脚本获取cookie
-                options.Cookie.HttpOnly = false;
+                //禁止客户端脚本获取cookie
+                options.Cookie.HttpOnly = true;
                 //设置cookie为必须项
                 options.Cookie.IsEssential = true;
                 //设置cookie名称

@@ -30,7 +30,9 @@ namespace Us.Core.Common.Tests
         public async Task Session_KeepsValueOverKiopCookie_AndKeysGoToDataProtection()
         {
             var set = await _client.GetAsync("/ustest/set?v=abc");
-            Assert.StartsWith("kiop=", set.Headers.GetValues("Set-Cookie").Single());
+            var cookie = set.Headers.GetValues("Set-Cookie").Single();
+            Assert.StartsWith("kiop=", cookie);
+            Assert.Contains("httponly", cookie);
             Assert.Equal("abc", await _client.GetStringAsync("/ustest/get"));
             Assert.NotEmpty(Directory.GetFiles(UsKMapPath.UsPath("/dataprotection"), "key-*.xml"));
         }

@@ -1,4 +1,9 @@
 using System.Text.Json.Nodes;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Mvc.Abstractions;
+using Microsoft.AspNetCore.Mvc.ApiExplorer;
+using Microsoft.OpenApi.Models;
+using Swashbuckle.AspNetCore.SwaggerGen;
 
 namespace Us.Core.Common.Tests
 {
@@ -37,6 +42,33 @@ namespace Us.Core.Common.Tests
             Assert.DoesNotContain("$ref", post.ToJsonString());
             Assert.Equal(["text/json"], post["responses"]["200"]["content"].AsObject().Select(c => c.Key));
             Assert.Equal("string", (string)post["requestBody"]["content"]["application/json"]["schema"]["properties"]["time"]["type"]);
+        }
+
+        [Fact]
+        public void ExportForAI_InliningLeavesSelfReferencingComponentIntact()
+        {
+            var node = new OpenApiReference { Id = "Node", Type = ReferenceType.Schema };
+            var component = new OpenApiSchema { Properties = { ["children"] = new OpenApiSchema { Type = "array", Items = new OpenApiSchema { Reference = node } } } };
+            var response = new OpenApiResponse { Content = { ["application/json"] = new OpenApiMediaType { Schema = new OpenApiSchema { Reference = node } } } };
+            var doc = new OpenApiDocument
+            {
+                Components = new OpenApiComponents { Schemas = { ["Node"] = component } },
+                Paths = new OpenApiPaths { ["/n"] = new OpenApiPathItem { Operations = { [OperationType.Get] = new OpenApiOperation { Responses = { ["200"] = response } } } } },
+            };
+            new InlineRefsForAIFilter().Apply(doc, null);
+            Assert.Equal("Node", component.Properties["children"].Items.Reference?.Id);
+            Assert.Null(response.Content["application/json"].Schema.Properties["children"].Items.Reference);
+        }
+
+        [Fact]
+        public void ExportForAI_ProducesNarrowsDocumentedResponse_NotTheAttribute()
+        {
+            var produces = new ProducesAttribute("application/xml", "application/json");
+            var api = new ApiDescription { ActionDescriptor = new ActionDescriptor { EndpointMetadata = [produces] } };
+            var operation = new OpenApiOperation { Responses = { ["200"] = new OpenApiResponse { Content = { ["application/xml"] = new(), ["application/json"] = new() } } } };
+            new RemoveNonJsonContentTypesFilter().Apply(operation, new OperationFilterContext(api, null, null, null));
+            Assert.Equal(["application/xml", "application/json"], produces.ContentTypes);
+            Assert.Equal(["text/json"], operation.Responses["200"].Content.Keys);
         }
     }
 }
