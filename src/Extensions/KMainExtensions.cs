@@ -218,7 +218,7 @@ namespace Us.Core.Common.Extensions
             {
                 var response = context.HttpContext.Response;
                 var request = context.HttpContext.Request;
-                if (response.StatusCode == 404)
+                if (response.StatusCode == StatusCodes.Status404NotFound)
                 {
                     string url = HtmlEncoder.Default.Encode(request.Path.ToString());
                     response.ContentType = "text/html; charset=utf-8";
@@ -245,7 +245,7 @@ namespace Us.Core.Common.Extensions
                     //接口请求 → 返回 JSON
                     var apiResult = new APIResult { result = -1, msg = "当前接口不可访问" };
                     var sJson = UsKJSONTools.SerializeObjectV3(apiResult, true, true, true, "yyyy-MM-dd HH:mm:ss");
-                    context.Response.StatusCode = 200;
+                    context.Response.StatusCode = StatusCodes.Status200OK;
                     context.Response.ContentType = "application/json; charset=utf-8";
                     await context.Response.WriteAsync(sJson);
                     return;

@@ -158,7 +158,7 @@ namespace Us.Core.Common.Extensions;
                 var response = context.HttpContext.Response;
                 var request = context.HttpContext.Request;
 
-                if (response.StatusCode == 404)
+                if (response.StatusCode == StatusCodes.Status404NotFound)
                 {
                     var url = request.Path.ToString();
                     response.ContentType = "text/html; charset=utf-8";
