@@ -372,17 +372,16 @@ namespace Us.Core.Common.Extensions
         /// <param name="FoldName"></param>
         public static void KFoldView(this WebApplication app, string FoldName = "/kvp")
         {
-            string kfoldName = $"{FoldName}";
-            var protectionPath = UsKMapPath.UsPath(kfoldName);
-            if (!Directory.Exists(protectionPath))
+            var foldPath = UsKMapPath.UsPath(FoldName);
+            if (!Directory.Exists(foldPath))
             {
-                Directory.CreateDirectory(protectionPath);
+                Directory.CreateDirectory(foldPath);
             }
 
             app.UseStaticFiles(new StaticFileOptions
             {
-                FileProvider = new PhysicalFileProvider(protectionPath),
-                RequestPath = kfoldName   // 对应 /kvp/...
+                FileProvider = new PhysicalFileProvider(foldPath),
+                RequestPath = FoldName   // 对应 /kvp/...
             });
         }
 
