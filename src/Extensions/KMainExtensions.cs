@@ -462,7 +462,7 @@ namespace Us.Core.Common.Extensions
                 // 启用SwaggerExport注解
                 c.EnableAnnotations();
 
-                //将[FromForm]的参数也识别为请求Body,否则这些参数的类型不是Body Content-Type:multipart/form-data而swashbuck不识别
+                //将[FromForm]的参数也识别为请求Body,否则这些参数的类型不是Body Content-Type:multipart/form-data而Swashbuckle不识别
                 c.OperationFilter<QueryAndBodyOperationFilter>();
 
                 // 日期类型用字符串
