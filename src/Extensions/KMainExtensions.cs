@@ -222,8 +222,7 @@ namespace Us.Core.Common.Extensions
                 {
                     string url = HtmlEncoder.Default.Encode(request.Path.ToString());
                     response.ContentType = "text/html; charset=utf-8";
-                    string serror = KRC_Basic.CBLL_PageNotFind;
-                    await response.WriteAsync(string.Format(serror, url));
+                    await response.WriteAsync(string.Format(KRC_Basic.CBLL_PageNotFind, url));
                 }
             });
 
